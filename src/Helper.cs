@@ -36,6 +36,12 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
         public const string VERSION = "v.2.0.0.0";
         #endregion
 
+        /// <summary>Web resource types (webresourcetype).</summary>
+        public enum WebResource
+        {
+            Xml = 4
+        }
+
         #endregion
 
         #region AI Configuration helpers (v2.0.0.0)
@@ -486,6 +492,14 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
         /// <returns>bool</returns>
         public static bool GetIsLicensed(IPluginExecutionContext context, IOrganizationService serviceAdmin, IOrganizationService serviceUser)
         {
+            var licenseContent = GetLicenseKey(serviceAdmin);
+            return licenseContent != null && new LicenseKey().IsCorrectLicenseKey(licenseContent, context.OrganizationName);
+        }
+        /// <summary>
+        /// The key stored in pl_/d365icons/license.xml (or the old pl_/data/license.xml), null when there is none
+        /// </summary>
+        public static string GetLicenseKey(IOrganizationService serviceAdmin)
+        {
             var webResourceLogicalTable = new
             {
                 name = WEB_RESOURCE_LICENSE,
@@ -505,13 +519,12 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             EntityCollection result = serviceAdmin.RetrieveMultiple(new FetchExpression(fetchPart));
             if (result.Entities.Count == 0)
             {
-                return false;
+                return null;
             }
             else
             {
                 var licenseRecord = result.Entities[0];
-                var licenseContent = XDocument.Parse(System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(licenseRecord.GetAttributeValue<string>("content")))).Element("license").Value;
-                return new LicenseKey().IsCorrectLicenseKey(licenseContent, context.OrganizationName);
+                return XDocument.Parse(System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(licenseRecord.GetAttributeValue<string>("content")))).Element("license").Value;
             }
         }
         #endregion
