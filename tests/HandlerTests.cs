@@ -1,0 +1,59 @@
+using System.Text.Json.Nodes;
+
+namespace RALDEVEL.D365IconsAndTooltips.Tests;
+
+public class HandlerTests
+{
+    private static string Options(Dataverse.Organization organization, string user, string viewType, string permission = null) =>
+        (string)organization.RunJson(user, "LoadView", new JsonObject { ["EntityName"] = "account", ["ViewType"] = viewType, ["Permission"] = permission }.ToJsonString())["HtmlOptions"];
+
+    [Fact]
+    public void GlobalOnLoad_LetsSystemAdministratorsIn()
+    {
+        var organization = Host.Seed();
+        Assert.Equal("{\"IsSystemOrCustomizer\":true,\"AccessDenied\":false}", organization.Run("admin", "GlobalOnLoad", "{}"));
+        Assert.Equal("{\"IsSystemOrCustomizer\":false,\"AccessDenied\":true}", organization.Run("user", "GlobalOnLoad", "{}"));
+    }
+
+    [Fact]
+    public void LoadView_ListsTheTablesListViewsByName()
+    {
+        Assert.Equal("<option value='30000000-0000-0000-0000-000000000001' title='Active Accounts'>Active Accounts</option>"
+            + "<option value='30000000-0000-0000-0000-000000000002' title='My Active Accounts'>My Active Accounts</option>",
+            Options(Host.Seed(), "admin", "savedquery"));
+    }
+
+    [Fact]
+    public void LoadView_KeepsOnlyViewsTheCallerCanReadOrWithWriteChange()
+    {
+        var organization = Host.Seed();
+        var personal = "<option value='40000000-0000-0000-0000-000000000001' title='My Retail Accounts'>My Retail Accounts</option>";
+        Assert.Equal(personal, Options(organization, "user", "userquery"));
+        Assert.Equal(personal, Options(organization, "user", "userquery", "Write"));
+        Assert.Equal("", Options(organization, "admin", "userquery"));
+        Assert.Equal("", Options(organization, "user", "savedquery", "Write"));
+        Assert.Contains("My Active Accounts", Options(organization, "admin", "savedquery", "Write"));
+        Assert.Equal("", Options(organization, "admin", "queryother"));
+    }
+
+    [Fact]
+    public void LoadEntities_ListsTheTablesThatHaveListViews()
+    {
+        Assert.Equal("{\"HtmlOptions\":\"<option value='account' title='Account'>Account</option><option value='contact' title='Contact'>Contact</option>\"}",
+            Host.Seed().Run("admin", "LoadEntities", "{}"));
+    }
+
+    [Fact]
+    public void RemoveActiveLayer_DropsTheUnmanagedLayerOnce()
+    {
+        var organization = Host.Seed();
+        var view = "{\"ViewId\":\"" + Host.ManagedView + "\",\"ViewType\":\"savedquery\",\"EntityName\":\"account\"}";
+        organization.Run("admin", "Save", Host.View(Host.ManagedView, "savedquery", Host.Row("statuscode", "Status", "equals", "1", "../../pl_/i/1/2.svg")));
+
+        Assert.Equal("{\"Status\":\"ok\"}", organization.Run("admin", "RemoveActiveLayer", view));
+        var output = organization.RunJson("admin", "WindowOnLoad", view);
+        Assert.Equal("", (string)output["ManagedViewMessage"]);
+        Assert.Contains("Annual Revenue", (string)output["HtmlSelectViewFields"]);
+        Assert.Equal("{\"Status\":\"fail\"}", organization.Run("admin", "RemoveActiveLayer", view));
+    }
+}
