@@ -48,7 +48,7 @@ public class AiTests
         Assert.StartsWith("Access Denied.", (string)organization.RunJson("user", "GetAiConfig", "{}")["Message"]);
         Assert.StartsWith("Access Denied.", (string)organization.RunJson("user", "SaveAiConfig", settings)["Message"]);
         Assert.Equal("A valid HTTPS AI endpoint URL is required.", (string)organization.RunJson("admin", "SaveAiConfig", settings.Replace("https:", "http:"))["Message"]);
-        Assert.True((bool)organization.RunJson("admin", "WindowOnLoad", "{\"ViewId\":\"" + Host.ActiveAccounts + "\",\"ViewType\":\"savedquery\",\"EntityName\":\"account\"}")["IsAiConfigured"]!);
+        Assert.True((bool)organization.RunJson("admin", "WindowOnLoad", Host.SystemView(Host.ActiveAccounts))["IsAiConfigured"]!);
     }
 
     [Fact]

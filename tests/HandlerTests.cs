@@ -47,7 +47,7 @@ public class HandlerTests
     public void RemoveActiveLayer_DropsTheUnmanagedLayerOnce()
     {
         var organization = Host.Seed();
-        var view = "{\"ViewId\":\"" + Host.ManagedView + "\",\"ViewType\":\"savedquery\",\"EntityName\":\"account\"}";
+        var view = Host.SystemView(Host.ManagedView);
         organization.Run("admin", "Save", Host.View(Host.ManagedView, "savedquery", Host.Row("statuscode", "Status", "equals", "1", "../../pl_/i/1/2.svg")));
 
         Assert.Equal("{\"Status\":\"ok\"}", organization.Run("admin", "RemoveActiveLayer", view));

@@ -40,6 +40,10 @@ internal static class Host
         return row == null ? null : Encoding.UTF8.GetString(Convert.FromBase64String(row.GetAttributeValue<string>("content")));
     }
 
+    /// <summary>The input that names one system view of account (WindowOnLoad, RemoveActiveLayer).</summary>
+    public static string SystemView(string viewId) =>
+        "{\"ViewId\":\"" + viewId + "\",\"ViewType\":\"savedquery\",\"EntityName\":\"account\"}";
+
     public static string View(string viewId, string viewType, params string[] rows) =>
         new JsonObject
         {

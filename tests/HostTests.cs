@@ -19,7 +19,7 @@ public class HostTests
     public void WindowOnLoad_ShowsTheViewColumnsChoicesCollectionsAndLegacyRules()
     {
         var organization = Host.Seed();
-        var input = "{\"ViewId\":\"" + Host.ActiveAccounts + "\",\"ViewType\":\"savedquery\",\"EntityName\":\"account\"}";
+        var input = Host.SystemView(Host.ActiveAccounts);
         var output = organization.RunJson("admin", "WindowOnLoad", input);
 
         var fields = (string)output["HtmlSelectViewFields"]!;

@@ -37,7 +37,7 @@ public class SaveTests
     {
         var organization = Host.Seed();
         organization.Run("admin", "Save", Host.View(Host.ManagedView, "savedquery", StatusRow));
-        var output = organization.RunJson("admin", "WindowOnLoad", "{\"ViewId\":\"" + Host.ManagedView + "\",\"ViewType\":\"savedquery\",\"EntityName\":\"account\"}");
+        var output = organization.RunJson("admin", "WindowOnLoad", Host.SystemView(Host.ManagedView));
 
         var rules = JsonNode.Parse((string)output["Json"]!)!;
         Assert.Equal(1, (int)rules["ViewNumber"]!);
