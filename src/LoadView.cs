@@ -3,11 +3,13 @@ using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
 using System.Linq;
+using System.Security;
 
 namespace RALDEVEL.D365IconsAndTooltips.CustomAction
 {
     /// <summary>
-    /// Lists the views of a table, and the tables that have views, as option HTML for the pickers.
+    /// Lists the views of a table, and the tables that have views, as option HTML for the pickers;
+    /// names are escaped so they cannot end an attribute or add markup.
     /// </summary>
     public class LoadView
     {
@@ -33,7 +35,7 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
                 if (input.Permission != "Write" || input.ViewType == "userquery" || GlobalOnLoad.IsSystemOrCustomizer(serviceUser))
                 {
                     var views = serviceUser.RetrieveMultiple(query).Entities;
-                    options = string.Join(string.Empty, views.Select(v => "<option value='" + v.Id + "' title='" + v.GetAttributeValue<string>("name") + "'>" + v.GetAttributeValue<string>("name") + "</option>").ToArray());
+                    options = string.Join(string.Empty, views.Select(v => "<option value='" + v.Id + "' title='" + SecurityElement.Escape(v.GetAttributeValue<string>("name")) + "'>" + SecurityElement.Escape(v.GetAttributeValue<string>("name")) + "</option>").ToArray());
                 }
             }
             return SimpleJson.SerializeObject(new OutputLoadView { HtmlOptions = options });
@@ -49,7 +51,7 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
                 .Where(e => e.IsValidForAdvancedFind == true)
                 .Select(e => new { e.LogicalName, DisplayName = e.DisplayName?.UserLocalizedLabel?.Label ?? e.LogicalName })
                 .OrderBy(e => e.DisplayName);
-            var options = string.Join(string.Empty, entities.Select(e => "<option value='" + e.LogicalName + "' title='" + e.DisplayName + "'>" + e.DisplayName + "</option>").ToArray());
+            var options = string.Join(string.Empty, entities.Select(e => "<option value='" + e.LogicalName + "' title='" + SecurityElement.Escape(e.DisplayName) + "'>" + SecurityElement.Escape(e.DisplayName) + "</option>").ToArray());
             return SimpleJson.SerializeObject(new OutputLoadView { HtmlOptions = options });
         }
     }

@@ -205,17 +205,18 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
         }
 
         /// <summary>
-        /// Options are joined with no separator. An empty field list yields an empty string.
+        /// Options are joined with no separator. An empty field list yields an empty string. Titles
+        /// are escaped so a display name cannot end the attribute or add markup.
         /// </summary>
         private string GetHtmlSelectViewFields(List<SelectField> viewFields)
         {
-            return string.Join(string.Empty, viewFields.Select(f => "<option value='" + f.Value + "' title='" + f.Title + "' datatype='" + f.DataType + "'>" + f.Title + "</option>").ToArray());
+            return string.Join(string.Empty, viewFields.Select(f => "<option value='" + f.Value + "' title='" + System.Security.SecurityElement.Escape(f.Title) + "' datatype='" + f.DataType + "'>" + System.Security.SecurityElement.Escape(f.Title) + "</option>").ToArray());
         }
 
         /// <summary>
         /// Hand-builds a JSON object that maps each field's logical name to its option HTML. Every
-        /// list starts with a blank option. Quotes in labels become entities so a label cannot end
-        /// the HTML attribute or the JSON string.
+        /// list starts with a blank option. Quotes and markup characters in labels become entities
+        /// so a label cannot end the HTML attribute or the JSON string, or add markup.
         /// </summary>
         private string GetHtmlSelectOptionSetFields(List<D365SelectOptionSetField> optionSetFields)
         {
@@ -232,18 +233,18 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
                 {
                     output += "\"" + field.FieldLogicalName + "\":\"<option value='' title=''></option>" + string.Join(string.Empty, options.Select(f =>
                         "<option value='" +
-                         f?.Label?.UserLocalizedLabel?.Label.Replace("'", "&apos;").Replace("\"", "&quot;") +
+                         System.Security.SecurityElement.Escape(f?.Label?.UserLocalizedLabel?.Label) +
                         "' title='" +
-                         f?.Label?.UserLocalizedLabel?.Label.Replace("'", "&apos;").Replace("\"", "&quot;") +
+                         System.Security.SecurityElement.Escape(f?.Label?.UserLocalizedLabel?.Label) +
                         "'>" +
-                         f?.Label?.UserLocalizedLabel?.Label.Replace("'", "&apos;").Replace("\"", "&quot;") +
+                         System.Security.SecurityElement.Escape(f?.Label?.UserLocalizedLabel?.Label) +
                         "</option>"
                     ).ToArray()) + "\",";
                 }
                 else
                 {
                     output += "\"" + field.FieldLogicalName + "\":\"<option value='' title=''></option>" + string.Join(string.Empty, options.Select(f =>
-                        $"<option value='{f?.Value}' title='{f?.Label?.UserLocalizedLabel?.Label.Replace("'", "&apos;").Replace("\"", "&quot;")}'>{f?.Label?.UserLocalizedLabel?.Label.Replace("'", "&apos;").Replace("\"", "&quot;")}</option>"
+                        $"<option value='{f?.Value}' title='{System.Security.SecurityElement.Escape(f?.Label?.UserLocalizedLabel?.Label)}'>{System.Security.SecurityElement.Escape(f?.Label?.UserLocalizedLabel?.Label)}</option>"
                     ).ToArray()) + "\",";
                 }
             }

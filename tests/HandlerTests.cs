@@ -21,6 +21,8 @@ public class HandlerTests
         Assert.Equal("<option value='30000000-0000-0000-0000-000000000001' title='Active Accounts'>Active Accounts</option>"
             + "<option value='30000000-0000-0000-0000-000000000002' title='My Active Accounts'>My Active Accounts</option>",
             Options(Host.Seed(), "admin", "savedquery"));
+        Assert.Equal("<option value='40000000-0000-0000-0000-000000000001' title='Sam&apos;s &lt;b&gt;'>Sam&apos;s &lt;b&gt;</option>",
+            Options(Host.Seed("My Retail Accounts", "Sam's <b>"), "user", "userquery"));
     }
 
     [Fact]
@@ -41,6 +43,8 @@ public class HandlerTests
     {
         Assert.Equal("{\"HtmlOptions\":\"<option value='account' title='Account'>Account</option><option value='contact' title='Contact'>Contact</option>\"}",
             Host.Seed().Run("admin", "LoadEntities", "{}"));
+        Assert.Contains("<option value='contact' title='Contact&apos;s &lt;b&gt;'>Contact&apos;s &lt;b&gt;</option>",
+            (string)Host.Seed("\"Contact\"", "\"Contact's <b>\"").RunJson("admin", "LoadEntities", "{}")["HtmlOptions"]);
     }
 
     [Fact]

@@ -20,6 +20,14 @@ internal static class Host
 
     public static Organization Seed() => Organization.Load(Path.Combine(Root, "stubs/Dataverse/seed.json"));
 
+    /// <summary>The seed with one text in it replaced, as display names and view names are entered.</summary>
+    public static Organization Seed(string text, string replacement)
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, File.ReadAllText(Path.Combine(Root, "stubs/Dataverse/seed.json")).Replace(text, replacement));
+        try { return Organization.Load(file); } finally { File.Delete(file); }
+    }
+
     public static string Run(this Organization organization, string user, string f, string i)
     {
         var call = new PluginCall(organization, organization.Users[user], f, i);

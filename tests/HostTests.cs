@@ -37,6 +37,11 @@ public class HostTests
         Assert.True((bool)output["IsSystemAdmin"]!);
         Assert.Equal("", (string)output["ManagedViewMessage"]);
         Assert.False((bool)organization.RunJson("user", "WindowOnLoad", input)["IsSystemAdmin"]!);
+
+        var marked = (string)Host.Seed("\"Industry\"", "\"Industry's <i>code</i>\"").RunJson("admin", "WindowOnLoad", input)["HtmlSelectViewFields"]!;
+        Assert.Contains("<option value='industrycode' title='Industry&apos;s &lt;i&gt;code&lt;/i&gt;' datatype='Picklist'>Industry&apos;s &lt;i&gt;code&lt;/i&gt;</option>", marked);
+        var choice = (string)Host.Seed("\"Retail\"", "\"R&D <None>\"").RunJson("admin", "WindowOnLoad", input)["HtmlSelectOptionSetFields"]!;
+        Assert.Contains("<option value='3' title='R&amp;D &lt;None&gt;'>R&amp;D &lt;None&gt;</option>", choice);
     }
 
     [Fact]
