@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Linq;
 
 using Microsoft.Xrm.Sdk;
@@ -306,13 +307,16 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
                         return right;
                     }
 
+                    // Text holding a keyword is written as an expression only when it is keywords and
+                    // numbers joined by arithmetic; any other text is quoted.
+                    string token = "(?:" + string.Join("|", keyWordConditions) + @"|[0-9]+(?:\.[0-9]+)?)";
                     foreach (string item in keyWordConditions)
                     {
                         if (item != "CURRENT_USER" && item != "TODAY")
                         {
-                            if (right.ToLower().IndexOf(item?.ToLower()) >= 0)
+                            if (right.ToLower().IndexOf(item?.ToLower()) >= 0 && Regex.IsMatch(right, @"\A *" + token + @"(?: *[-+*/] *" + token + @")* *\z", RegexOptions.IgnoreCase))
                             {
-                                return right;
+                                return right.ToUpper();
                             }
                         }
                     }

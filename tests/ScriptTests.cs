@@ -73,6 +73,8 @@ public class ScriptTests
         Assert.True(Holds(When("DateTime", "isgreaterthanorequalto", "ADD_DAYS(TODAY, -7)", "Date"), "{\"c_Value\":" + Local(now.AddDays(-3)) + "}"));
         Assert.False(Holds(When("DateTime", "isgreaterthanorequalto", "ADD_DAYS(TODAY, -7)", "Date"), "{\"c_Value\":" + Local(now.AddDays(-10)) + "}"));
         Assert.True(Holds(When("DateTime", "equals", "Monday", "DayName"), "{\"c_Value\":\"2026-12-14T10:00:00\"}"));
+        Assert.True(Holds(When("DateTime", "equals", "current_year - 1", "Year"), "{\"c_Value\":" + Local(now.AddYears(-1)) + "}"));
+        Assert.True(Holds(When("String", "equals", "Closed on Monday"), "{\"c\":\"closed on monday\"}"));
     }
 
     [Fact]
