@@ -429,9 +429,9 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
                 }
                 return result;
             }
-            catch
+            catch (Exception ex)
             {
-                return string.Empty;
+                throw new InvalidPluginExecutionException("The embedded resource '" + path + "' could not be read.", ex);
             }
         }
         /// <summary>
