@@ -310,11 +310,12 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
                     // Text holding a keyword is written as an expression only when it is keywords and
                     // numbers joined by arithmetic; any other text is quoted.
                     string token = "(?:" + string.Join("|", keyWordConditions) + @"|[0-9]+(?:\.[0-9]+)?)";
+                    bool isExpression = Regex.IsMatch(right, @"\A *" + token + @"(?: *[-+*/] *" + token + @")* *\z", RegexOptions.IgnoreCase);
                     foreach (string item in keyWordConditions)
                     {
                         if (item != "CURRENT_USER" && item != "TODAY")
                         {
-                            if (right.ToLower().IndexOf(item?.ToLower()) >= 0 && Regex.IsMatch(right, @"\A *" + token + @"(?: *[-+*/] *" + token + @")* *\z", RegexOptions.IgnoreCase))
+                            if (right.ToLower().IndexOf(item?.ToLower()) >= 0 && isExpression)
                             {
                                 return right.ToUpper();
                             }
