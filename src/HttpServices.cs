@@ -79,15 +79,15 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
                 tracing.DebugContext(context);
             }
             var response = ExecuteCustomAction(
-                context, serviceFactory, serviceAdmin, serviceUser, System.Guid.Empty, context.InitiatingUserId, tracing
+                context, serviceFactory, serviceAdmin, serviceUser, Guid.Empty, context.InitiatingUserId, tracing
             );
             // Only keys the message already declares as output parameters are written. Any other
             // key the handler returns is dropped.
-            foreach (var _response in response)
+            foreach (var parameter in response)
             {
-                if (context.OutputParameters.Contains(_response.Key))
+                if (context.OutputParameters.Contains(parameter.Key))
                 {
-                    context.OutputParameters[_response.Key] = _response.Value;
+                    context.OutputParameters[parameter.Key] = parameter.Value;
                 }
             }
         }
@@ -101,8 +101,8 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             IOrganizationServiceFactory serviceFactory,
             IOrganizationService serviceAdmin,
             IOrganizationService serviceUser,
-            System.Guid serviceAdminId,
-            System.Guid serviceUserId,
+            Guid serviceAdminId,
+            Guid serviceUserId,
             ITracingService tracing
         )
         {
@@ -113,7 +113,7 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
                 throw new InvalidPluginExecutionException($"PrimaryEntityName does not equals none");
             if (context.MessageName != "pl_HttpServices")
                 throw new InvalidPluginExecutionException("MessageName does not equals  pl_HttpServices");
-            if (context.Mode != 0)
+            if (context.Mode != (int)ExecutionModeEnum.Synchronous)
                 throw new InvalidPluginExecutionException($"Execution does not equals  {ExecutionModeEnum.Synchronous}");
             // Both f and i must be present. The collection indexer throws on a missing key, and a
             // non-string value fails the cast.
@@ -134,39 +134,39 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
                     output = new AiService().GetOutputSaveAiConfig(serviceAdmin, serviceUser, json);
                     break;
                 case "WindowOnLoad":
-                    output = new RALDEVEL.D365IconsAndTooltips.CustomAction.WindowOnLoad().GetOutputWindowOnLoad(serviceAdmin, serviceAdminId, serviceUser, serviceUserId, json, context, tracing);
+                    output = new WindowOnLoad().GetOutputWindowOnLoad(serviceAdmin, serviceAdminId, serviceUser, serviceUserId, json, context, tracing);
                     break;
                 case "Save":
-                    output = new RALDEVEL.D365IconsAndTooltips.CustomAction.Save().GetOutputSave(serviceAdmin, serviceAdminId, serviceUser, serviceUserId, json, context, tracing);
+                    output = new Save().GetOutputSave(serviceAdmin, serviceAdminId, serviceUser, serviceUserId, json, context, tracing);
                     break;
                 case "GlobalOnLoad":
-                    output = new RALDEVEL.D365IconsAndTooltips.CustomAction.GlobalOnLoad().GetOutputGlobalOnLoad(serviceAdmin, serviceUser);
+                    output = new GlobalOnLoad().GetOutputGlobalOnLoad(serviceAdmin, serviceUser);
                     break;
                 case "PublishXml":
-                    output = new RALDEVEL.D365IconsAndTooltips.CustomAction.PublishXml().GetOutputPublishXml(serviceAdmin, serviceUser, json);
+                    output = new PublishXml().GetOutputPublishXml(serviceAdmin, serviceUser, json);
                     break;
                 case "SetupOnLoad":
-                    output = new RALDEVEL.D365IconsAndTooltips.CustomAction.SetupOnLoad().GetOutputSetupOnLoad(serviceAdmin, serviceUser, context);
+                    output = new SetupOnLoad().GetOutputSetupOnLoad(serviceAdmin, serviceUser, context);
                     break;
                 case "LicenseKey":
                     // Only LicenseKey also receives the organization name.
-                    output = new RALDEVEL.D365IconsAndTooltips.CustomAction.LicenseKey().GetOutputLicenseKey(serviceAdmin, serviceUser, json, context.OrganizationName);
+                    output = new LicenseKey().GetOutputLicenseKey(serviceAdmin, serviceUser, json, context.OrganizationName);
                     break;
                 case "LoadOnce":
-                    output = new RALDEVEL.D365IconsAndTooltips.CustomAction.LoadOnce().GetOutputLoadOnce(serviceAdmin, serviceUser, context);
+                    output = new LoadOnce().GetOutputLoadOnce(serviceAdmin, serviceUser, context);
                     break;
                 case "LoadView":
-                    output = new RALDEVEL.D365IconsAndTooltips.CustomAction.LoadView().GetOutputLoadView(serviceAdmin, serviceUser, json);
+                    output = new LoadView().GetOutputLoadView(serviceAdmin, serviceUser, json);
                     break;
                 // Only SaveAllLayoutXml receives the service factory.
                 case "SaveAllLayoutXml":
-                    output = new RALDEVEL.D365IconsAndTooltips.CustomAction.Save().GetOutputSetupForceSaveAll(serviceFactory, serviceAdmin, serviceAdminId, serviceUser, serviceUserId, json, context, tracing);
+                    output = new Save().GetOutputSetupForceSaveAll(serviceFactory, serviceAdmin, serviceAdminId, serviceUser, serviceUserId, json, context, tracing);
                     break;
                 case "LoadEntities":
-                    output = new RALDEVEL.D365IconsAndTooltips.CustomAction.LoadView().GetOutputLoadEntities(serviceAdmin, serviceUser, json);
+                    output = new LoadView().GetOutputLoadEntities(serviceAdmin, serviceUser, json);
                     break;
                 case "RemoveActiveLayer":
-                    output = new RALDEVEL.D365IconsAndTooltips.CustomAction.ActiveLayer().Remove(serviceAdmin, serviceUser, json);
+                    output = new ActiveLayer().Remove(serviceAdmin, serviceUser, json);
                     break;
                 default:
                     throw new InvalidPluginExecutionException("NOT FOUND the function name: " + functionName);
