@@ -112,8 +112,8 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
     </link-entity>
   </entity>
 </fetch>";
-            var entity = serviceAdmin.RetrieveMultiple(new FetchExpression(fetchXml));
-            foreach (var item in entity.Entities)
+            var records = serviceAdmin.RetrieveMultiple(new FetchExpression(fetchXml));
+            foreach (var item in records.Entities)
             {
                 var removeRequest = new RemoveSolutionComponentRequest
                 {
@@ -125,12 +125,12 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             }
         }
 
-        private string SafeJsName(string @string)
+        private string SafeJsName(string column)
         {
             // Dots become underscores so the column name can be part of a JavaScript function
             // name, e.g. "a.b" becomes "a_b". "a.b" and "a_b" then give the same name, which is
             // why duplicates are checked below.
-            return @string.Replace(".", "_");
+            return column.Replace(".", "_");
         }
 
         private Entity ValidateSaveTarget(IOrganizationService serviceUser, Guid serviceUserId, InputSave input)
@@ -146,13 +146,13 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             // The primary key is the view type plus "id", e.g. savedqueryid or userqueryid.
             query.Attributes.Add(view.ViewType + "id");
             query.Values.Add(view.ViewId);
-            var entity = serviceUser.RetrieveMultiple(query);
-            if (entity.Entities.Count != 1)
+            var records = serviceUser.RetrieveMultiple(query);
+            if (records.Entities.Count != 1)
             {
                 throw new InvalidPluginExecutionException("The selected view was not found or is not accessible. Reload and try again.");
             }
 
-            var selected = entity.Entities[0];
+            var selected = records.Entities[0];
             var fetchXml = XDocument.Parse(selected.GetAttributeValue<string>("fetchxml"));
             var fetchedEntity = fetchXml.Root?.Element("entity")?.Attribute("name")?.Value;
             if (!string.Equals(fetchedEntity, view.EntityName, StringComparison.OrdinalIgnoreCase))
@@ -189,7 +189,7 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
 
             // Personal views put the owner's 32-character GUID into the function namespace. System
             // views leave that segment empty.
-            var viewType = input.ViewType == "userquery" ? FormatGuid(Guid.Parse(view.OwnerId)) : string.Empty;
+            var guidUser = input.ViewType == "userquery" ? FormatGuid(Guid.Parse(view.OwnerId)) : string.Empty;
             var layoutXml = target.GetAttributeValue<string>("layoutxml");
             var fetchXml = target.GetAttributeValue<string>("fetchxml");
 
@@ -201,12 +201,12 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             // ToList takes a snapshot so attributes can be removed while looping. Only cells that
             // point at this script and use this table and owner prefix are cleared. Other image
             // providers stay as they are.
-            foreach (var row in xml.Descendants("grid").Descendants("row").Elements("cell").Where(x => x?.Attribute("imageproviderwebresource")?.Value == webResourceName).ToList())
+            foreach (var cell in xml.Descendants("grid").Descendants("row").Elements("cell").Where(x => x?.Attribute("imageproviderwebresource")?.Value == webResourceName).ToList())
             {
-                if (row?.Attribute("imageproviderfunctionname")?.Value.StartsWith("_d365icons_" + input.EntityName + "_" + viewType + "._") == true)
+                if (cell?.Attribute("imageproviderfunctionname")?.Value.StartsWith("_d365icons_" + input.EntityName + "_" + guidUser + "._") == true)
                 {
-                    row?.Attribute("imageproviderfunctionname")?.Remove();
-                    row?.Attribute("imageproviderwebresource")?.Remove();
+                    cell?.Attribute("imageproviderfunctionname")?.Remove();
+                    cell?.Attribute("imageproviderwebresource")?.Remove();
                 }
             }
 
@@ -227,12 +227,12 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
                 // E.g. table account, system view, ViewNumber 2, ViewId
                 // 3f2504e0-4f89-11d3-9a0c-0305e82c3301 and column a.b give
                 // "_d365icons_account_._2_3F2504E04F8911D39A0C0305E82C3301_a_b".
-                cell.SetAttributeValue("imageproviderfunctionname", string.Format("_d365icons_{0}_{1}._{2}_{3}_{4}", input.EntityName, viewType, view.ViewNumber, FormatGuid(Guid.Parse(input.ViewId)), SafeJsName(view.Rows[i].Column)));
+                cell.SetAttributeValue("imageproviderfunctionname", string.Format("_d365icons_{0}_{1}._{2}_{3}_{4}", input.EntityName, guidUser, view.ViewNumber, FormatGuid(Guid.Parse(input.ViewId)), SafeJsName(view.Rows[i].Column)));
                 cell.SetAttributeValue("imageproviderwebresource", webResourceName);
             }
 
             // Only layoutxml and fetchxml are sent. fetchxml is written back unchanged.
-            var e = new Entity(input.ViewType)
+            var viewEntity = new Entity(input.ViewType)
             {
                 [input.ViewType + "id"] = target.Id
             };
@@ -244,9 +244,9 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             layoutXmlString = layoutXmlString.Replace("imageproviderfunctionname = \"\"", string.Empty);
             layoutXmlString = layoutXmlString.Replace("imageproviderwebresource=\"$webresource:\"", string.Empty);
             layoutXmlString = layoutXmlString.Replace("imageproviderwebresource = \"$webresource:\"", string.Empty);
-            e["layoutxml"] = layoutXmlString;
-            e["fetchxml"] = fetchXml;
-            return e;
+            viewEntity["layoutxml"] = layoutXmlString;
+            viewEntity["fetchxml"] = fetchXml;
+            return viewEntity;
         }
 
         private Entity FindSaveResource(IOrganizationService serviceAdmin, string name)
@@ -258,14 +258,14 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             };
             query.Attributes.AddRange("name");
             query.Values.AddRange(name);
-            var entity = serviceAdmin.RetrieveMultiple(query);
+            var records = serviceAdmin.RetrieveMultiple(query);
             // If several resources share a name, this throws rather than updating one of them at
             // random.
-            if (entity.Entities.Count > 1)
+            if (records.Entities.Count > 1)
             {
                 throw new InvalidPluginExecutionException("More than one web resource has the name '" + name + "'.");
             }
-            return entity.Entities.FirstOrDefault();
+            return records.Entities.FirstOrDefault();
         }
 
         private string SaveResource(IOrganizationService serviceAdmin, IOrganizationService serviceUser, Entity existing, string name, int type, string content)
@@ -308,11 +308,11 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
         #endregion Save
 
         #region Force Re-Save All
-        public string GetOutputSetupForceSaveAll(IOrganizationServiceFactory serviceFactory, IOrganizationService serviceAdmin, Guid serviceAdminId, IOrganizationService serviceUser, Guid serviceUserId, string i, IPluginExecutionContext context, ITracingService tracing)
+        public string GetOutputSetupForceSaveAll(IOrganizationServiceFactory serviceFactory, IOrganizationService serviceAdmin, Guid serviceAdminId, IOrganizationService serviceUser, Guid serviceUserId, string json, IPluginExecutionContext context, ITracingService tracing)
         {
             IsLicensed = Helper.GetIsLicensed(context, serviceAdmin, serviceUser);
 
-            var input = SimpleJson.DeserializeObject<InputForceSaveAll>(i);
+            var input = SimpleJson.DeserializeObject<InputForceSaveAll>(json);
 
             var output = new OutputForceSaveAll { Status = "ok" };
 
@@ -331,11 +331,11 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
     </filter>
   </entity>
 </fetch>";
-            var entity = serviceAdmin.RetrieveMultiple(new FetchExpression(fetchXml));
+            var records = serviceAdmin.RetrieveMultiple(new FetchExpression(fetchXml));
             // After the first exception, every later resource is reported as not_processed. A
             // missing script does not block the rest.
             var blocked = false;
-            foreach (var item in entity.Entities)
+            foreach (var item in records.Entities)
             {
                 var dataName = item.GetAttributeValue<string>("name");
                 var result = new ForceSaveResourceResult { DataResource = dataName };
@@ -351,15 +351,15 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
                 try
                 {
                     var xml = Encoding.UTF8.GetString(Convert.FromBase64String(item.GetAttributeValue<string>("content")));
-                    // "pl_/d365icons/{user}/{table}/data.xml" splits so that arr[2] is the user
-                    // segment and arr[3] the table.
-                    var arr = dataName.Split("/".ToCharArray());
+                    // "pl_/d365icons/{user}/{table}/data.xml" splits so that nameParts[2] is the
+                    // user segment and nameParts[3] the table.
+                    var nameParts = dataName.Split("/".ToCharArray());
                     var views = ViewConfigurationCodec.ReadResource(xml).OrderBy(x => x.ViewNumber).ToList();
                     // When a factory is given, the script is generated as the first view's owner.
                     // An empty view list throws here and blocks the remaining resources.
                     var serviceViewOwner = serviceFactory == null ? serviceUser : serviceFactory.CreateOrganizationService(Guid.Parse(views[0].OwnerId));
-                    var allCode = JavascriptCode.Generator(serviceAdmin, serviceViewOwner, views, arr[3], tracing, input?.KEY1, input?.KEY2, Guid.Parse(views[0].OwnerId), IsLicensed);
-                    result.ScriptResource = "pl_/d365icons/" + arr[2] + "/" + arr[3] + "/javascript.js";
+                    var allCode = JavascriptCode.Generator(serviceAdmin, serviceViewOwner, views, nameParts[3], tracing, input?.KEY1, input?.KEY2, Guid.Parse(views[0].OwnerId), IsLicensed);
+                    result.ScriptResource = "pl_/d365icons/" + nameParts[2] + "/" + nameParts[3] + "/javascript.js";
 
                     var jsGuid = GetWebResource(serviceAdmin, result.ScriptResource);
                     // A missing script is not recreated, because that would need the view layouts
@@ -389,10 +389,10 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             return SimpleJson.SerializeObject(output);
         }
 
-        private Guid GetWebResource(IOrganizationService serviceAdmin, string dataName)
+        private Guid GetWebResource(IOrganizationService serviceAdmin, string scriptName)
         {
             // The name goes into an XML attribute, so XML special characters are escaped.
-            var parameters = new { webresourcetype = "3", name = SecurityElement.Escape(dataName) };
+            var parameters = new { webresourcetype = "3", name = SecurityElement.Escape(scriptName) };
             var fetchXml = $@"
 <fetch>
   <entity name='webresource'>
@@ -403,9 +403,9 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
     </filter>
   </entity>
 </fetch>";
-            var entity = serviceAdmin.RetrieveMultiple(new FetchExpression(fetchXml));
+            var records = serviceAdmin.RetrieveMultiple(new FetchExpression(fetchXml));
             // If several resources match, the first one returned is used.
-            return entity.Entities.Count == 0 ? Guid.Empty : entity.Entities[0].Id;
+            return records.Entities.Count == 0 ? Guid.Empty : records.Entities[0].Id;
         }
         #endregion Force Re-Save All
     }
