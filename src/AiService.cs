@@ -388,13 +388,13 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             Helper.CreateD365IconsAndTooltipsDataSolution(serviceAdmin, serviceUser);
             XDocument config = new XDocument(new XDeclaration("1.0", "utf-8", null), new XElement("ai", new XElement("url", input.Url.Trim()), new XElement("model", input.Model.Trim()), new XElement("apikey", protectedApiKey)));
             string content = Convert.ToBase64String(Encoding.UTF8.GetBytes(config.ToString()));
-            QueryByAttribute query = new QueryByAttribute { EntityName = "webresource", ColumnSet = new ColumnSet("webresourceid") }; query.AddAttributeValue("name", "pl_/d365icons/ai.xml");
+            QueryByAttribute query = new QueryByAttribute { EntityName = "webresource", ColumnSet = new ColumnSet("webresourceid") }; query.AddAttributeValue("name", Helper.WEB_RESOURCE_AI);
             EntityCollection records = serviceAdmin.RetrieveMultiple(query); Guid id;
             // One web resource, looked up by name, holds the settings. It is added to the solution
             // only when first created.
             if (records.Entities.Count == 0)
             {
-                Entity webResource = new Entity("webresource") { ["name"] = "pl_/d365icons/ai.xml", ["displayname"] = "pl_/d365icons/ai.xml", ["webresourcetype"] = new OptionSetValue((int)Helper.WebResource.Xml), ["content"] = content };
+                Entity webResource = new Entity("webresource") { ["name"] = Helper.WEB_RESOURCE_AI, ["displayname"] = Helper.WEB_RESOURCE_AI, ["webresourcetype"] = new OptionSetValue((int)Helper.WebResource.Xml), ["content"] = content };
                 id = serviceAdmin.Create(webResource); Helper.AddWebResourceToSolution(serviceAdmin, serviceUser, id);
             }
             else { id = records.Entities[0].Id; serviceAdmin.Update(new Entity("webresource", id) { ["content"] = content }); }

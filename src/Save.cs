@@ -30,8 +30,8 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             IsLicensed = Helper.GetIsLicensed(context, serviceAdmin, serviceUser);
 
             var userGuid = GetUserGuid(serviceUserId, input);
-            var dataName = string.Format("pl_/d365icons/{0}/{1}/data.xml", userGuid, input.EntityName);
-            var scriptName = string.Format("pl_/d365icons/{0}/{1}/javascript.js", userGuid, input.EntityName);
+            var dataName = string.Format(Helper.WEB_RESOURCE_XML, userGuid, input.EntityName);
+            var scriptName = string.Format(Helper.WEB_RESOURCE_JS, userGuid, input.EntityName);
 
             var webResourceData = FindSaveResource(serviceAdmin, dataName);
             var webResourceScript = FindSaveResource(serviceAdmin, scriptName);
@@ -64,8 +64,8 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
                 Helper.CreateD365IconsAndTooltipsDataSolution(serviceAdmin, serviceUser);
 
                 currentStep = "data resource " + dataName;
-                // Type 4 is an XML data web resource, type 3 a JScript one.
-                output.WebResourceIdData = SaveResource(serviceAdmin, serviceUser, webResourceData, dataName, 4, dataXml);
+                // Type 3 is a JScript web resource.
+                output.WebResourceIdData = SaveResource(serviceAdmin, serviceUser, webResourceData, dataName, (int)Helper.WebResource.Xml, dataXml);
 
                 currentStep = "JavaScript resource " + scriptName;
                 output.WebResourceIdIcon = SaveResource(serviceAdmin, serviceUser, webResourceScript, scriptName, 3, scriptXml);
@@ -119,7 +119,7 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
                 {
                     ComponentId = item.GetAttributeValue<Guid>("objectid"),
                     ComponentType = 1,
-                    SolutionUniqueName = "D365IconsAndTooltipsData"
+                    SolutionUniqueName = Helper.SOLUTION_DATA_LOGICAL_NAME
                 };
                 serviceAdmin.Execute(removeRequest);
             }
@@ -195,7 +195,7 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
 
             // This must equal scriptName in GetOutputSave, or the cells would reference a
             // different resource.
-            var webResourceName = "$webresource:" + string.Format("pl_/d365icons/{0}/{1}/javascript.js", GetUserGuid(serviceUserId, input), input.EntityName);
+            var webResourceName = "$webresource:" + string.Format(Helper.WEB_RESOURCE_JS, GetUserGuid(serviceUserId, input), input.EntityName);
 
             var xml = XDocument.Parse(layoutXml);
             // ToList takes a snapshot so attributes can be removed while looping. Only cells that

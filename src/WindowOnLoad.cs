@@ -121,7 +121,7 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
                 ColumnSet = new ColumnSet("content")
             };
             query.Attributes.AddRange("name");
-            query.Values.AddRange(string.Format("pl_/d365icons/{0}/{1}/data.xml", GetUserGuid(serviceUserId, input), input.EntityName));
+            query.Values.AddRange(string.Format(Helper.WEB_RESOURCE_XML, GetUserGuid(serviceUserId, input), input.EntityName));
             var objAdmin = serviceAdmin.RetrieveMultiple(query);
             if (objAdmin.Entities.Count != 1)
             {
