@@ -48,15 +48,15 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             );
             // The saved rules are loaded first because GetManagedViewMessage only warns when this
             // string is not blank.
-            var output = GetJson(serviceAdmin, serviceAdminId, serviceUser, serviceUserId, input);
+            var savedRules = GetJson(serviceAdmin, serviceAdminId, serviceUser, serviceUserId, input);
             return SimpleJson.SerializeObject(
                 new OutputWindowOnLoad
                 {
                     HtmlSelectViewFields = GetHtmlSelectViewFields(viewFields),
                     HtmlSelectOptionSetFields = GetHtmlSelectOptionSetFields(optionSetFields),
                     IconCollections = GetIconCollections(serviceAdmin, serviceUser),
-                    Json = output,
-                    ManagedViewMessage = GetManagedViewMessage(serviceAdmin, input, output),
+                    Json = savedRules,
+                    ManagedViewMessage = GetManagedViewMessage(serviceAdmin, input, savedRules),
                     IsSystemAdmin = Helper.IsSystemAdministrator(serviceUser),
                     IsAiConfigured = Helper.IsAiConfigured(serviceAdmin)
                 }
@@ -122,12 +122,12 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             };
             query.Attributes.AddRange("name");
             query.Values.AddRange(string.Format(Helper.WEB_RESOURCE_XML, GetUserGuid(serviceUserId, input), input.EntityName));
-            var objAdmin = serviceAdmin.RetrieveMultiple(query);
-            if (objAdmin.Entities.Count != 1)
+            var records = serviceAdmin.RetrieveMultiple(query);
+            if (records.Entities.Count != 1)
             {
                 return LoadOldData(serviceAdmin, serviceAdminId, serviceUser, serviceUserId, input);
             }
-            var entity = objAdmin.Entities[0];
+            var entity = records.Entities[0];
             var views = ViewConfigurationCodec.ReadResource(
                 Encoding.UTF8.GetString(Convert.FromBase64String(entity.GetAttributeValue<string>("content")))
             );
@@ -289,12 +289,12 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             };
             query.Attributes.AddRange("name");
             query.Values.AddRange(WEB_RESOURCE_DATA);
-            var objAdmin = serviceAdmin.RetrieveMultiple(query);
-            if (objAdmin.Entities.Count == 0)
+            var records = serviceAdmin.RetrieveMultiple(query);
+            if (records.Entities.Count == 0)
             {
                 return;
             }
-            var entity = objAdmin.Entities[0];
+            var entity = records.Entities[0];
             var view = XDocument.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(entity.GetAttributeValue<string>("content"))))
                 .Descendants("view")
                 .Where(
@@ -312,30 +312,26 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             v2 = view?.Attribute("v2")?.Value;
             // Only the first else element of a column is used. Missing attributes become empty
             // strings, except c0 and c1, which stay null.
-            columns = view.Descendants("column").Select(c =>
+            columns = view.Descendants("column").Select(c => new D365Column
             {
-                var _field = new D365Column
+                c0 = c?.Attribute("c0")?.Value,
+                c1 = c?.Attribute("c1")?.Value,
+                Else = c.Descendants("else").Select(e => new D365Else
                 {
-                    c0 = c?.Attribute("c0")?.Value,
-                    c1 = c?.Attribute("c1")?.Value,
-                    Else = c.Descendants("else").Select(e => new D365Else
-                    {
-                        e0 = e?.Attribute("e0")?.Value ?? string.Empty,
-                        e1 = e?.Attribute("e1")?.Value ?? string.Empty
-                    }
-                    ).FirstOrDefault(),
-                    Ifs = c.Descendants("if").Select(i => new D365If
-                    {
-                        i0 = i?.Attribute("i0")?.Value ?? string.Empty, //v
-                        i1 = i?.Attribute("i1")?.Value ?? string.Empty, //Operator
-                        i2 = i?.Attribute("i2")?.Value ?? string.Empty, //Condition
-                        i3 = i?.Attribute("i3")?.Value ?? string.Empty, //Column Data Type
-                        i4 = i?.Attribute("i4")?.Value ?? string.Empty, //Image
-                        i5 = i?.Attribute("i5")?.Value ?? string.Empty, //Tool Tip Text
-                        i6 = i?.Attribute("i6")?.Value ?? string.Empty, //value or key
-                    }).ToList()
-                };
-                return _field;
+                    e0 = e?.Attribute("e0")?.Value ?? string.Empty,
+                    e1 = e?.Attribute("e1")?.Value ?? string.Empty
+                }
+                ).FirstOrDefault(),
+                Ifs = c.Descendants("if").Select(i => new D365If
+                {
+                    i0 = i?.Attribute("i0")?.Value ?? string.Empty, //v
+                    i1 = i?.Attribute("i1")?.Value ?? string.Empty, //Operator
+                    i2 = i?.Attribute("i2")?.Value ?? string.Empty, //Condition
+                    i3 = i?.Attribute("i3")?.Value ?? string.Empty, //Column Data Type
+                    i4 = i?.Attribute("i4")?.Value ?? string.Empty, //Image
+                    i5 = i?.Attribute("i5")?.Value ?? string.Empty, //Tool Tip Text
+                    i6 = i?.Attribute("i6")?.Value ?? string.Empty, //value or key
+                }).ToList()
             }).ToList();
         }
 
@@ -385,9 +381,9 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
     </filter>
   </entity>
 </fetch>";
-            var objAdmin = serviceAdmin.RetrieveMultiple(new FetchExpression(fetch));
-            if (objAdmin.Entities.Count == 0) return list;
-            foreach (var entity in objAdmin.Entities)
+            var records = serviceAdmin.RetrieveMultiple(new FetchExpression(fetch));
+            if (records.Entities.Count == 0) return list;
+            foreach (var entity in records.Entities)
             {
                 var descriptionText = entity.GetAttributeValue<string>("description");
                 if (descriptionText != null)
