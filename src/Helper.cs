@@ -362,28 +362,28 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
                     attributeResponseList.Add(serviceAdmin.Execute(item));
                 }
                 var linkToFieldList = attributeResponseList.Select(r => new { FieldDisplayName = ((RetrieveAttributeResponse)r)?.AttributeMetadata?.DisplayName?.UserLocalizedLabel?.Label, FieldLogicalName = ((RetrieveAttributeResponse)r)?.AttributeMetadata?.LogicalName, FieldDataType = ((RetrieveAttributeResponse)r)?.AttributeMetadata?.AttributeType.Value.ToString() }).ToList();
-                var joinRes = from linkToField in linkToFieldList
-                              join linkTo in linkFieldInfoList on linkToField.FieldLogicalName equals linkTo.FieldLogicalName
-                              select new
-                              {
-                                  FieldDataType = linkToField.FieldDataType,
-                                  FieldLogicalName = linkToField.FieldLogicalName,
-                                  FieldTitle = linkToField.FieldDisplayName,
-                                  Alias = linkTo.Alias,
-                                  EntityLogicalName = linkTo.EntityLogicalName
-                              };
-                var joinRes1 = from joinField in joinRes
-                               join linkTempField in linkFieldList on joinField.EntityLogicalName equals linkTempField.EntityLogicalName
-                               select new SelectField
-                               {
-                                   DataType = linkTempField.DataType,
-                                   EntityLogicalName = linkTempField.EntityLogicalName,
-                                   Value = joinField.Alias + "." + linkTempField.Value,
-                                   Title = linkTempField.Title + " (" + joinField.FieldTitle + ")",
-                                   Alias = joinField.Alias
-                               };
+                var linkLookups = from linkToField in linkToFieldList
+                                  join linkTo in linkFieldInfoList on linkToField.FieldLogicalName equals linkTo.FieldLogicalName
+                                  select new
+                                  {
+                                      FieldDataType = linkToField.FieldDataType,
+                                      FieldLogicalName = linkToField.FieldLogicalName,
+                                      FieldTitle = linkToField.FieldDisplayName,
+                                      Alias = linkTo.Alias,
+                                      EntityLogicalName = linkTo.EntityLogicalName
+                                  };
+                var linkSelectFields = from joinField in linkLookups
+                                       join linkField in linkFieldList on joinField.EntityLogicalName equals linkField.EntityLogicalName
+                                       select new SelectField
+                                       {
+                                           DataType = linkField.DataType,
+                                           EntityLogicalName = linkField.EntityLogicalName,
+                                           Value = joinField.Alias + "." + linkField.Value,
+                                           Title = linkField.Title + " (" + joinField.FieldTitle + ")",
+                                           Alias = joinField.Alias
+                                       };
                 List<SelectField> firstList = fieldList.OrderBy(o => o.Title).ToList();
-                List<SelectField> secondList = joinRes1.OrderBy(o => o.Title).ToList();
+                List<SelectField> secondList = linkSelectFields.OrderBy(o => o.Title).ToList();
                 var fieldAttributeList = firstList.Concat(secondList).ToList();
                 if (layoutxmlPart != null)
                 {
@@ -663,8 +663,7 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             }
             else
             {
-                var firstLayerVersion = result.Entities[0];
-                return firstLayerVersion.GetAttributeValue<bool>("ismanaged");
+                return result.Entities[0].GetAttributeValue<bool>("ismanaged");
             }
         }
         #endregion
