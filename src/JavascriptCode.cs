@@ -33,8 +33,7 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             string guidUser = views[0].ViewType == "userquery" ? FormatGuid(UserId.ToString("D").ToUpper()) : string.Empty;
             JAVASCRIPT_CODE += "//@ts-check" + NEW_LINE;
             JAVASCRIPT_CODE += "var _d365icons_" + entityName + "_" + guidUser + " = (function () {" + NEW_LINE;
-            string code = Helper.GetEmbeddedResource("PL.D365IconsAndTooltips.CustomAction.code.js");
-            JAVASCRIPT_CODE += code;
+            JAVASCRIPT_CODE += Helper.GetEmbeddedResource("PL.D365IconsAndTooltips.CustomAction.code.js");
             JAVASCRIPT_CODE += NEW_LINE;
             JAVASCRIPT_CODE += GetFunctions(serviceAdmin, views, isLicensed);
             JAVASCRIPT_CODE += GetReturn(views);
@@ -327,10 +326,10 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             }
         }
 
-        private static string SafeJsTemplateLiteralString(string @string)
+        private static string SafeJsTemplateLiteralString(string value)
         {
-            if (@string == null) return string.Empty;
-            return @string
+            if (value == null) return string.Empty;
+            return value
                 .Replace("\\", "\\\\")
                 .Replace("`", "\\`")
                 .Replace("${", "\\${")
@@ -342,10 +341,10 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             return guid.Replace("-", string.Empty);
         }
 
-        private static string SafeJsName(string @string)
+        private static string SafeJsName(string column)
         {
-            var sb = new StringBuilder(@string.Length);
-            foreach (char c in @string)
+            var sb = new StringBuilder(column.Length);
+            foreach (char c in column)
                 sb.Append(char.IsLetterOrDigit(c) || c == '_' || c == '$' ? c : '_');
             return sb.ToString();
         }
