@@ -145,7 +145,7 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
             // An Anthropic path other than "/" or "/v1" is used as entered.
             if (isAnthropic && (endpoint.Path == "/" || endpoint.Path.TrimEnd('/') == "/v1")) { endpoint.Path = "/v1/messages"; }
             object body = isAnthropic
-                ? (object)new { model = config.Model, max_tokens = 4096, system = systemPrompt, messages = new[] { new { role = "user", content = prompt } } }
+                ? new { model = config.Model, max_tokens = 4096, system = systemPrompt, messages = new[] { new { role = "user", content = prompt } } }
                 : isGoogle
                     ? (object)new { system_instruction = new { parts = new[] { new { text = systemPrompt } } }, contents = new[] { new { role = "user", parts = new[] { new { text = prompt } } } } }
                     : new { model = config.Model, messages = new[] { new { role = "system", content = systemPrompt }, new { role = "user", content = prompt } } };
