@@ -359,7 +359,7 @@ namespace RALDEVEL.D365IconsAndTooltips.CustomAction
                     // An empty view list throws here and blocks the remaining resources.
                     var serviceViewOwner = serviceFactory == null ? serviceUser : serviceFactory.CreateOrganizationService(Guid.Parse(views[0].OwnerId));
                     var allCode = JavascriptCode.Generator(serviceAdmin, serviceViewOwner, views, nameParts[3], tracing, input?.KEY1, input?.KEY2, Guid.Parse(views[0].OwnerId), IsLicensed);
-                    result.ScriptResource = "pl_/d365icons/" + nameParts[2] + "/" + nameParts[3] + "/javascript.js";
+                    result.ScriptResource = string.Format(Helper.WEB_RESOURCE_JS, nameParts[2], nameParts[3]);
 
                     var jsGuid = GetWebResource(serviceAdmin, result.ScriptResource);
                     // A missing script is not recreated, because that would need the view layouts
